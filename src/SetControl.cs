@@ -213,7 +213,7 @@ namespace Quadadex.Util
                 // not.
                 if (ctrl.GetType().Name == "DateTimePicker")
                 {
-                    ((DateTimePicker)ctrl).Text = DateTime.Now.ToString();
+                    ((DateTimePicker)ctrl).Value = DateTime.Now;
                 }
             }
         }
@@ -426,10 +426,10 @@ namespace Quadadex.Util
         {
             DateTime dtNow = DateTime.Now;
             // dtStart is the first day of the current month, and both dates keep the current time
-            // of day. Example: on 15 March, AddMonths(1) is 15 April, 31 days later, so dtEnd is 1
-            // March + 30 = 31 March.
+            // of day. dtEnd is the day before the first day of next month: on 31 January, 1
+            // February - 1 = 31 January.
             dtStart = dtNow.AddDays(1 - dtNow.Day);
-            dtEnd = dtStart.AddDays((dtNow.AddMonths(1) - dtNow).Days - 1);
+            dtEnd = dtStart.AddMonths(1).AddDays(-1);
         }
 
         /// <summary>
