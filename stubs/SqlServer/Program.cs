@@ -215,7 +215,6 @@ class TdsSession(TcpClient client, string pgHost, int pgPort)
                 // Days since 1900-01-01, then the time of day in 1/300 seconds.
                 return new DateTime(1900, 1, 1).AddDays(r.ReadInt32()).AddTicks(r.ReadUInt32() * 100000L / 3);
             case 0xE7:
-            case 0xEF:
                 r.ReadBytes(7);
                 ushort size = r.ReadUInt16();
                 return size == 0xFFFF ? DBNull.Value : Ucs2.GetString(r.ReadBytes(size));
