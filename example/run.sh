@@ -4,7 +4,6 @@
 set -e
 cd "$(dirname "$0")"
 source ../stubs/start.sh
-trap '[ -z "$STANDIN_PID" ] || kill "$STANDIN_PID"' EXIT
 PGPASSWORD=quadadex psql -q -h 127.0.0.1 -U quadadex -d quadadex -f product.sql
 dotnet build -v q -nologo -o bin/run > /dev/null
 mono bin/run/Example.exe

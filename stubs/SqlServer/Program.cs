@@ -280,29 +280,24 @@ class TdsSession(TcpClient client, string pgHost, int pgPort)
             WriteDone(done, done == DoneInProc ? More : (ushort)0, 0, 0);
     }
 
+    // Quoted text, comments and dollar-quoted bodies, matched whole so that their semicolons stay; or a semicolon.
+    static readonly Regex Lexeme = new(@"'[^']*'?|""[^""]*""?|--.*|/\*[\s\S]*?(\*/|$)|\$(?<tag>[A-Za-z_]\w*|)\$[\s\S]*?(\$\k<tag>\$|$)|;");
+
     /// <summary>Splits SQL at the semicolons that stand outside quotes, comments and dollar quotes.</summary>
     static List<string> Split(string sql)
     {
         var statements = new List<string>();
         int start = 0;
-        for (int i = 0; i <= sql.Length; i++)
+        void Add(int end)
         {
-            string rest = i < sql.Length ? sql.Substring(i) : ";";
-            string close = rest[0] == '\'' || rest[0] == '"' ? rest[0].ToString()
-                : rest.StartsWith("--") ? "\n" : rest.StartsWith("/*") ? "*/"
-                : Regex.Match(rest, @"^\$([A-Za-z_]\w*)?\$").Value;
-            if (close != "")
-            {
-                int end = sql.IndexOf(close, i + Math.Max(1, close.Length), StringComparison.Ordinal);
-                i = end < 0 ? sql.Length - 1 : end + close.Length - 1;
-            }
-            else if (rest[0] == ';')
-            {
-                if (sql.Substring(start, i - start).Trim() != "")
-                    statements.Add(sql.Substring(start, i - start));
-                start = i + 1;
-            }
+            if (sql.Substring(start, end - start).Trim() != "")
+                statements.Add(sql.Substring(start, end - start));
+            start = end + 1;
         }
+        foreach (Match m in Lexeme.Matches(sql))
+            if (m.Value == ";")
+                Add(m.Index);
+        Add(sql.Length);
         return statements;
     }
 
@@ -339,11 +334,12 @@ class TdsSession(TcpClient client, string pgHost, int pgPort)
             }
             BVarChar(w, reader.GetName(i));
         }
+        var fixedTypes = Enumerable.Range(0, n).Select(i => Types.ContainsKey(reader.GetFieldType(i))).ToArray();
         foreach (var row in rows)
         {
             w.Write((byte)0xD1);
             for (int i = 0; i < n; i++)
-                WriteValue(row[i], Types.ContainsKey(reader.GetFieldType(i)), scales[i]);
+                WriteValue(row[i], fixedTypes[i], scales[i]);
         }
         WriteDone(done, (ushort)(more | Count), 0xC1, rows.Count);
     }
