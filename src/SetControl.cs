@@ -138,35 +138,35 @@ namespace Quadadex.Util
         /// <param name="option">操作类型，choose选中，unchoose反选</param>
         public static bool SelectDgv(DataGridView dgv, string option, int i)
         {
-            // Each call handles row i in column 0 and then recurses for the next row. It returns
-            // false when called with i already at the data row count or with an empty option.
+            // Column 0 is handled from row i to the last data row, one row a pass of the loop. It
+            // returns false when called with i already at the data row count or with an empty option.
             int rowCount = dgv.AllowUserToAddRows ? dgv.RowCount - 1 : dgv.RowCount;
             if (rowCount == i)
                 return false;
             if (option == "")
                 return false;
-            switch (option)
-            {
-                case "choose":
-                    dgv[0, i].Value = true;
-                    i++;
-                    break;
-                case "unchoose":
-                    // With "unchoose" each cell is inverted. A null or non-bool value makes the
-                    // cast throw, and such a cell becomes checked.
-                    try
-                    {
-                        dgv[0, i].Value = !(bool)dgv[0, i].Value;
-                        i++;
-                    }
-                    catch
-                    {
+            while (rowCount != i)
+                switch (option)
+                {
+                    case "choose":
                         dgv[0, i].Value = true;
                         i++;
-                    }
-                    break;
-            }
-            SelectDgv(dgv, option, i);
+                        break;
+                    case "unchoose":
+                        // With "unchoose" each cell is inverted. A null or non-bool value makes the
+                        // cast throw, and such a cell becomes checked.
+                        try
+                        {
+                            dgv[0, i].Value = !(bool)dgv[0, i].Value;
+                            i++;
+                        }
+                        catch
+                        {
+                            dgv[0, i].Value = true;
+                            i++;
+                        }
+                        break;
+                }
             return true;
         }
 

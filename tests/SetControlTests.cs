@@ -86,6 +86,12 @@ public class SetControlTests
         SetControl.SelectAndUnSelect(new Button { Name = "btnUnchoose" }, dgv);
         SetControl.SelectAndUnSelect(new ToolStripMenuItem { Name = "tsmiSelect" }, dgv);
         Assert.Equal(new object[] { true, true }, Column(dgv, "chk"));
+        // Thousands of rows don't exhaust the stack, here a 256 KB one.
+        dgv.Rows.Add(3000);
+        var thread = new System.Threading.Thread(() => SetControl.SelectAndUnSelect(new Button { Name = "btnChoose" }, dgv), 256 * 1024);
+        thread.Start();
+        thread.Join();
+        Assert.Equal(true, dgv[0, 3001].Value);
         // A failure is not thrown but shown in ShowNotice's error box.
         Assert.Equal("错误", Answer(DialogResult.OK, () => SetControl.SelectAndUnSelect(new Button { Name = "btnChoose" }, null)));
     }
