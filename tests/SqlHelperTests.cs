@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Data;
 using System.Data.SqlClient;
+using System.Data.SqlTypes;
 using Quadadex.Util.DBUtil;
 using Xunit;
 
@@ -78,6 +79,9 @@ public class SqlHelperTests : IDisposable
     {
         // With a pool of one connection, a reader that kept its connection would make the next open time out.
         SqlHelper.SetConnectString(SqlHelper.conStr + ";Max Pool Size=1;Connect Timeout=3");
+        // A reader that fails, here on a date before SQL Server's datetime range, closes its connection too.
+        Assert.Throws<SqlTypeException>(() => SqlHelper.GetReader(CommandType.Text, "SELECT @d", new SqlParameter("@d", DateTime.MinValue)));
+        Assert.Throws<SqlTypeException>(() => SqlHelper.GetRader(CommandType.Text, "SELECT @d", new SqlParameter("@d", DateTime.MinValue)));
         for (int i = 0; i < 2; i++)
         {
             using (var reader = SqlHelper.GetReader(CommandType.Text, "SELECT name FROM goods WHERE id = @id", new SqlParameter("@id", 1)))

@@ -173,6 +173,8 @@ namespace Quadadex.Util.DBUtil
             }
             catch (Exception ex)
             {
+                // No reader was returned to close the connection, so it is closed here.
+                DisposeResources(null, cmd, con);
                 throw ex;
             }
         }
@@ -332,14 +334,14 @@ namespace Quadadex.Util.DBUtil
                 if (conn.State != ConnectionState.Open)
                     conn.Open();
                 cmd = GetCommand(strSql, conn, type, parameters);
+                // As in GetReader, closing the returned reader closes the connection.
+                return cmd.ExecuteReader(CommandBehavior.CloseConnection);
             }
             catch (Exception ex)
             {
+                DisposeResources(null, cmd, conn);
                 throw ex;
             }
-            // Unlike GetReader, the reader is created outside the try. The same CloseConnection
-            // rule applies to the returned reader.
-            return cmd.ExecuteReader(CommandBehavior.CloseConnection);
         }
 
     }
