@@ -89,7 +89,6 @@ namespace Quadadex.Util
             ToolStripMenuItem tsmi = null;
             try
             {
-                string sopt = "";
                 // EndEdit commits a checkbox edit still in progress, so the toggle reads the value
                 // the user sees.
                 dgv.EndEdit();
@@ -99,12 +98,10 @@ namespace Quadadex.Util
                     switch (ctrl.Name)
                     {
                         case "btnChoose"://全选
-                            sopt = "choose";
-                            SelectDgv(dgv, sopt, 0);
+                            SelectDgv(dgv, "choose", 0);
                             break;
                         case "btnUnchoose":
-                            sopt = "unchoose";
-                            SelectDgv(dgv, sopt, 0);
+                            SelectDgv(dgv, "unchoose", 0);
                             break;
                     }
                 }
@@ -114,12 +111,10 @@ namespace Quadadex.Util
                     switch (tsmi.Name)
                     {
                         case "tsmiSelect"://全选
-                            sopt = "choose";
-                            SelectDgv(dgv, sopt, 0);
+                            SelectDgv(dgv, "choose", 0);
                             break;
                         case "tsmiUnSelect":
-                            sopt = "unchoose";
-                            SelectDgv(dgv, sopt, 0);
+                            SelectDgv(dgv, "unchoose", 0);
                             break;
                     }
                 }
@@ -180,7 +175,7 @@ namespace Quadadex.Util
             // and disabled boxes keep their text.
             foreach (Control ctrl in con)
             {
-                if (ctrl.GetType().Name == "TextBox" && (ctrl as TextBox).Enabled == true)
+                if (ctrl.GetType().Name == "TextBox" && ctrl.Enabled == true)
                 {
                     (ctrl as TextBox).Clear();
                 }
@@ -197,17 +192,17 @@ namespace Quadadex.Util
             // are left as they are.
             foreach (Control ctrl in Con)
             {
-                if (ctrl.GetType().Name == "TextBox" && ((TextBox)ctrl).Visible == true)
+                if (ctrl.GetType().Name == "TextBox" && ctrl.Visible == true)
                 {
                     ((TextBox)ctrl).Clear();
                 }
-                if (ctrl.GetType().Name == "MaskedTextBox" && ((MaskedTextBox)ctrl).Visible == true)
+                if (ctrl.GetType().Name == "MaskedTextBox" && ctrl.Visible == true)
                 {
                     ((MaskedTextBox)ctrl).Clear();
                 }
-                if (ctrl.GetType().Name == "ComboBox" && ((ComboBox)ctrl).Visible == true)
+                if (ctrl.GetType().Name == "ComboBox" && ctrl.Visible == true)
                 {
-                    ((ComboBox)ctrl).Text = "";
+                    ctrl.Text = "";
                 }
                 // A DateTimePicker is reset to the current date and time whether it is visible or
                 // not.
@@ -290,8 +285,7 @@ namespace Quadadex.Util
         {
             // Roots are searched in order, each depth-first through its subtree. The first node
             // whose Name (not Text) equals nodeName is returned, or null if there is none.
-            TreeNodeCollection theNodes = treeView.Nodes;
-            foreach (TreeNode tn in theNodes)
+            foreach (TreeNode tn in treeView.Nodes)
             {
                 TreeNode node = FindTreeNode(nodeName, tn);
                 if (node != null)
@@ -340,7 +334,7 @@ namespace Quadadex.Util
             // This includes '-', so a negative number cannot be typed.
             if (e.KeyChar < '0' || e.KeyChar > '9')////只允许输入数字
             {
-                if (e.KeyChar != 8 && e.KeyChar != '.')//8删除键，'.'小数点
+                if (e.KeyChar != (char)Keys.Back && e.KeyChar != '.')//8删除键，'.'小数点
                 {
                     e.Handled = true;
                 }

@@ -312,8 +312,7 @@ namespace Quadadex.Util.DBUtil
                 SqlParameter returnParam = cmd.Parameters.Add("returnValue", SqlDbType.Int, 4);
                 returnParam.Direction = ParameterDirection.ReturnValue;
                 cmd.ExecuteNonQuery();
-                int returnValue = (int)returnParam.Value;
-                return returnValue;
+                return (int)returnParam.Value;
             }
         }
 
