@@ -562,13 +562,13 @@ namespace Quadadex.Util
         /// <returns></returns>
         public static bool IsCanOpen(string option, ToolStripLabel tsbLbl, CancelEventArgs e)
         {
-            bool isBool = true;
+            bool canOpen = true;
             try
             {
                 // An empty option cancels the event, and the method returns false.
                 if (option == string.Empty)
                 {
-                    isBool = false;
+                    canOpen = false;
                     e.Cancel = true;
                     tsbLbl.Text = "只能在编辑状态下可删除明细";
                 }
@@ -577,9 +577,9 @@ namespace Quadadex.Util
             {
                 tsbLbl.Text = "单击右键删除时出错!";
                 e.Cancel = true;
-                isBool = false;
+                canOpen = false;
             }
-            return isBool;
+            return canOpen;
         }
 
         /// <summary>
